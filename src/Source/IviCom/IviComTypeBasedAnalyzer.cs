@@ -272,7 +272,7 @@ namespace Keysight.CommandExpert.Source.IviCom
                         continue;
                     }
                     // Resolving the type through its ProgID is what loads the driver.
-                    Type type = Type.GetTypeFromProgID(module.ProgID);  //这个方法是真正加载Ivi程序集的方法..
+                    Type type = IviSource.GetTypeFromProgID(module.ProgID);  //这个方法是真正加载Ivi程序集的方法..
                     string assemblyPath = GetAssemblyPath(type);
                     if (!File.Exists(assemblyPath))
                     {

@@ -29,7 +29,7 @@ namespace Keysight.CommandExpert.Sources.IviCom
 			Manufacturer = CommandSetManufacturer.Unknown;
 
 			// Without a registered ProgID this returns null and the dereferences below throw.
-			var driverType = Type.GetTypeFromProgID(module.ProgID);
+			var driverType = IviSource.GetTypeFromProgID(module.ProgID);
 
 			string assemblyPath = IviSource.GetAssemblyPath(driverType);
 			// An unresolved COM type shows up as __ComObject; loading the interop assembly gives a

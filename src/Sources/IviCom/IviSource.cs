@@ -67,6 +67,31 @@ namespace Keysight.CommandExpert.Sources.IviCom
 				String.Format(@"{0}\CLSID\{1:B}\InProcServer32", Registry.ClassesRoot, t.GUID), "Class", null) as string;
 		}
 
+		/// <summary>
+		/// Type.GetTypeFromProgID, or where the runtime has no unmanaged activation (Mono), the
+		/// ProgID resolved from the registry as COM does: its CLSID, then that class's CodeBase
+		/// and Class.
+		/// </summary>
+		public static Type GetTypeFromProgID(string progID)
+		{
+			try
+			{
+				return Type.GetTypeFromProgID(progID);
+			}
+			catch (NotImplementedException)
+			{
+				string clsid = Registry.GetValue(String.Format(@"{0}\{1}\CLSID", Registry.ClassesRoot, progID), "", null) as string;
+				if (clsid == null)
+					return null;
+				string key = String.Format(@"{0}\CLSID\{1}\InProcServer32", Registry.ClassesRoot, clsid);
+				string codeBase = Registry.GetValue(key, "CodeBase", null) as string;
+				string typeName = Registry.GetValue(key, "Class", null) as string;
+				if (codeBase == null || typeName == null)
+					return null;
+				return Assembly.LoadFile(new Uri(codeBase).LocalPath).GetType(typeName);
+			}
+		}
+
 		public static void ParseAddress(string addr, RHFlags flags, out string address, out string options)
 		{
 			// A comma that is the last character is not treated as a separator, so "addr," keeps
@@ -161,7 +186,7 @@ namespace Keysight.CommandExpert.Sources.IviCom
 							WorkingDirectory = docdir,
 							FileName = "hh.exe",
 							UseShellExecute = false,
-							Arguments = string.Format("-decompile . {0}", f),
+							Arguments = string.Format("-decompile . \"{0}\"", f),
 						});
 						// Each hh.exe run finishes before the next starts, because all of them
 						// write into the same cache folder.
