@@ -93,6 +93,7 @@ namespace Keysight.CommandExpert.InstrumentAbstraction
             Name = name;
         }
 
+        /// <summary>The name of the hierarchy.</summary>
         public string Name { get; private set; }
 
         public void Add(HierarchyPath path, IResource resource)

@@ -39,8 +39,6 @@ namespace Keysight.CommandExpert.InstrumentAbstraction
         string SupportedModels { get; }
 
         string RevisionComment { get; }
-
-        Type Type { get; }
     }
 
     public interface ISource
@@ -111,28 +109,17 @@ namespace Keysight.CommandExpert.InstrumentAbstraction
     {
         public InstrumentInfo(string sourceManager, string manufacturer, string model, string serialNumber, string firmwareVersion)
         {
-            SourceManager = sourceManager;
             Manufacturer = manufacturer;
             Model = model;
-            SerialNumber = serialNumber;
-            FirmwareVersion = firmwareVersion;
         }
-
-        public string SourceManager { get; private set; }
 
         public string Manufacturer { get; private set; }
 
         public string Model { get; private set; }
-
-        public string SerialNumber { get; private set; }
-
-        public string FirmwareVersion { get; private set; }
     }
 
     public class ConfigKey
     {
-        public string InstrumentName { get; private set; }
-
         public string Location { get; private set; }
 
         public RHFlags Flags { get; private set; }
@@ -140,7 +127,7 @@ namespace Keysight.CommandExpert.InstrumentAbstraction
         public static ConfigKey GenerateConfigKey(string instrumentName, string sourceManagerName, string commandSetId,
             string address, RHFlags flags = RHFlags.None)
         {
-            return new ConfigKey { InstrumentName = instrumentName, Location = address, Flags = flags };
+            return new ConfigKey { Location = address, Flags = flags };
         }
     }
 
