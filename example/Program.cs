@@ -65,7 +65,7 @@ namespace Example
                     IList<string> assemblies;
                     var namespaces = IviComTypeBasedAnalyzer.Analyze(model, File.ReadAllText(a[2]), a.Length > 3 ? a[3] : null, out assemblies);
                     Console.WriteLine("namespaces: {0}", namespaces == null ? "none" : string.Join(", ", namespaces));
-                    Console.WriteLine("assemblies: {0}", assemblies == null ? "none" : string.Join(", ", assemblies));
+                    Console.WriteLine("assemblies: {0}", namespaces == null ? "none needed" : string.Join(", ", assemblies));
                     var created = IviComTypeBasedAnalyzer.GetInstrumentAssemblysFromFile(a[2]);
                     Console.WriteLine("created: {0}", created == null ? "none" : string.Join(", ", created.Select(x => x.Location)));
                     return 0;
