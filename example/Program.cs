@@ -76,8 +76,7 @@ namespace Example
 
         private static ISource Load(string driver, string address, bool simulate)
         {
-            var cs = IviSourceManager.Instance.GetInstalledCommandSets(false).First(c => c.Name == driver);
-            var source = IviSourceManager.Instance.LoadCommandSet(driver, address, cs.Guid, 5000, simulate ? RHFlags.Simulating : RHFlags.None);
+            var source = IviSourceManager.Instance.LoadCommandSet(driver, address, CommandSet(driver).Guid, 5000, simulate ? RHFlags.Simulating : RHFlags.None);
             source.Connect();
             ConfigurationManager.AddSource(source);
             return source;
@@ -85,8 +84,12 @@ namespace Example
 
         private static ConnectStep Connect(ISource source, string address)
         {
-            var cs = IviSourceManager.Instance.GetInstalledCommandSets(false).First(c => c.Name == source.Name);
-            return new ConnectStep { InstrumentName = source.Name, SourceManagerName = "IVI-COM", CommandSetId = cs.Guid, Address = address };
+            return new ConnectStep { InstrumentName = source.Name, SourceManagerName = "IVI-COM", CommandSetId = CommandSet(source.Name).Guid, Address = address };
+        }
+
+        private static ICommandSet CommandSet(string driver)
+        {
+            return IviSourceManager.Instance.GetInstalledCommandSets(false).First(c => c.Name == driver);
         }
 
         private static IEnumerable<string[]> Split(IEnumerable<string> args)
