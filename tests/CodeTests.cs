@@ -82,12 +82,20 @@ namespace IviCom.Tests
             var statement = Keysight.CommandExpert.Sources.IviCom.IviCodeGenerator.GenerateDriverInvokeStatement(
                 new CodeVariableReferenceExpression("supply"), IviCodeSettings.IviCSharpSetting, behavior, Do("IIviDCPwr/get_Register", 0, 1, 7), context);
             Assert.Equal("int val = supply.Register[7];", new CodeDomCodeStatement(statement, ProgrammingLanguage.CSharp).GenerateCode());
+
+            var byVariable = Do("IIviDCPwr/get_Register", 0, 0);
+            byVariable.Inputs.Add(new VariableReference("address"));
+            byVariable.Outputs.Add(new VariableReference("reading"));
+            statement = Keysight.CommandExpert.Sources.IviCom.IviCodeGenerator.GenerateDriverInvokeStatement(
+                new CodeVariableReferenceExpression("supply"), IviCodeSettings.IviCSharpSetting, behavior, byVariable, context);
+            Assert.Equal("reading = supply.Register[address];", new CodeDomCodeStatement(statement, ProgrammingLanguage.CSharp).GenerateCode());
         }
 
         [Fact]
         public void AnalyzesTheAssembliesThatCodeNeeds()
         {
             var model = new SequenceModel();
+            model.Steps.Add(new ConnectStep { InstrumentName = "Meter", SourceManagerName = "Other", CommandSetId = "other-command-set" });
             model.Steps.Add(Connect());
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "Ivi.Driver.Interop.IIviDriver Supply = new Simulated.DCPwr.SimDCPwr();\n((IIviDCPwr)(Supply)).Outputs.get_Item(\"Output1\");");
@@ -96,6 +104,10 @@ namespace IviCom.Tests
             Assert.Equal(new[] { "Ivi.DCPwr.Interop", "Ivi.Driver.Interop" }, namespaces.OrderBy(n => n));
             Assert.Equal(new[] { "Ivi.DCPwr.Interop.dll", "Ivi.Driver.Interop.dll", "SimDCPwr.dll" }, assemblies.Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal("SimDCPwr", IviComTypeBasedAnalyzer.GetInstrumentAssemblysFromFile(file).Single().GetName().Name);
+
+            string framework = Path.GetDirectoryName(typeof(object).Assembly.Location);
+            namespaces = IviComTypeBasedAnalyzer.Analyze(model, "var worker = new System.Threading.Thread(Run);", framework, out assemblies);
+            Assert.Contains("System.Threading", namespaces);
 
             Assert.Null(IviComTypeBasedAnalyzer.Analyze(model, "int count = 1;", null, out assemblies));
             Assert.Null(IviComTypeBasedAnalyzer.GetInstrumentAssemblys("int count = 1;"));

@@ -108,6 +108,18 @@ namespace IviCom.Tests
             File.WriteAllText(Path.Combine(cache, "stale.txt"), "");
             Driver.Load();
             Assert.True(File.Exists(Path.Combine(cache, "stale.txt")));
+
+            Keysight.CommandExpert.Common.Services.FileUtilities.DeleteDirectory(cache);
+            Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"CLSID\{" + Simulated.DCPwr.SimDCPwr.ClassId + @"}\InProcServer32", true).DeleteValue("CodeBase");
+            try
+            {
+                Driver.Load();
+                Assert.True(File.Exists(Path.Combine(cache, "version.info")));
+            }
+            finally
+            {
+                Installer.Install(Driver.Root);
+            }
         }
 
         [Fact]

@@ -63,10 +63,10 @@ namespace Keysight.CommandExpert.Source.IviCom
                     Type[] types = assembly.GetTypes();
                     foreach (Type type in types)
                     {
-                        // Removes ".TypeName" to leave the namespace. For a type with FullName
-                        // "A.B.C" and Name "C", the result is "A.B". Nested types use "+" and are
-                        // not handled by this removal.
-                        string namspace = type.FullName.Replace("." + type.Name, " ").TrimEnd();//完全限定名中去掉类型名.
+                        // Removes the trailing ".TypeName" to leave the namespace. For a type with
+                        // FullName "A.B.C" and Name "C", the result is "A.B". Nested types use "+" and
+                        // are not handled by this removal.
+                        string namspace = type.FullName.EndsWith("." + type.Name) ? type.FullName.Substring(0, type.FullName.Length - type.Name.Length - 1) : type.FullName;//完全限定名中去掉类型名.
                         if (!namespaceAndType.ContainsKey(namspace))
                         {
                             namespaceAndType.Add(namspace, new List<string>());
@@ -179,9 +179,12 @@ namespace Keysight.CommandExpert.Source.IviCom
             ConnectStep[] steps = sequenceModel.GetConnectSteps();
             foreach (ConnectStep step in steps)
             {
-                // The cast result is dereferenced without a null check, so every connect step must
-                // refer to an installed IVI command set.
+                // Connect steps of other or uninstalled command sets need no IVI assembly.
                 IviCommandSet commandSet = ConfigurationManager.GetInstalledCommandSet(step.CommandSetId) as IviCommandSet;
+                if (commandSet == null)
+                {
+                    continue;
+                }
                 assemblys.Add(new KeyValuePair<Assembly, string>(commandSet.Type.Assembly, GetAssemblyPath(commandSet.Type)));
             }
             return assemblys;

@@ -414,13 +414,18 @@ namespace Keysight.CommandExpert.Sources.IviCom
 						string outParamName = context.GetLastOutParameterName(param.Name, action);
 						// Value types start at their default value and reference types start at
 						// null, so the variable is definitely assigned before it is passed by
-						// reference.
+						// reference. An enum or struct default is no primitive and is written as
+						// the type's default value.
 						var initValue = param.ParameterType.GetElementType().IsValueType
 								? Activator.CreateInstance(param.ParameterType.GetElementType()) : null;
+						var initExp = initValue == null || initValue.GetType().IsPrimitive
+								? new System.CodeDom.CodePrimitiveExpression(initValue)
+								: (System.CodeDom.CodeExpression)new System.CodeDom.CodeDefaultValueExpression(
+									new System.CodeDom.CodeTypeReference(initValue.GetType()));
 
 						var variableInit = new System.CodeDom.CodeVariableDeclarationStatement(
 							param.ParameterType.GetElementType(),
-							outParamName, new System.CodeDom.CodePrimitiveExpression(initValue));
+							outParamName, initExp);
 
 						statements.Add(variableInit);
 					}

@@ -167,13 +167,12 @@ namespace Keysight.CommandExpert.Sources.IviCom
 				new CodePropertyReferenceExpression(accessExp, getBehavior.PropertyInfo.Name),
 				GenerateValueExpression(getBehavior.Method.GetParameters()[0].ParameterType, action.Inputs[0], context));
 
-				// When the first input is a variable, that same variable receives the result, so
-				// it serves both as the index and as the destination.
-				if (action.Inputs[0] is VariableReference)
+				// When the output is a variable, that variable receives the result.
+				if (action.Outputs[0] is VariableReference)
 				{
 					return new CodeAssignStatement(
 						new CodeVariableReferenceExpression(
-							context.GetParameterName((action.Inputs[0] as VariableReference).VariableId)),
+							context.GetParameterName((action.Outputs[0] as VariableReference).VariableId)),
 						accessor);
 				}
 

@@ -28,8 +28,9 @@ namespace Keysight.CommandExpert.Sources.IviCom
 			SupportedModels = module.SupportedInstrumentModels;
 			Manufacturer = CommandSetManufacturer.Unknown;
 
-			// Without a registered ProgID this returns null and the dereferences below throw.
 			var driverType = IviSource.GetTypeFromProgID(module.ProgID);
+			if (driverType == null)
+				throw new CommandExpertException("IVI-COM driver not registered: " + module.ProgID);
 
 			string assemblyPath = IviSource.GetAssemblyPath(driverType);
 			// An unresolved COM type shows up as __ComObject; loading the interop assembly gives a

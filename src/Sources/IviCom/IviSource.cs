@@ -4,6 +4,7 @@ using CE = Keysight.CommandExpert;
 using Keysight.CommandExpert.InstrumentAbstraction;
 using Keysight.CommandExpert.InstrumentAbstraction.Ivi;
 using CE_Common = Keysight.CommandExpert.Common;
+using Keysight.CommandExpert.Common;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -150,9 +151,8 @@ namespace Keysight.CommandExpert.Sources.IviCom
 				}
 				else
 				{
-					// With no readable assembly file, the marker is a bare relative name, so it is
-					// checked against the process working directory and not the cache folder.
-					decompileFlagFile = "version.info";
+					// With no readable assembly file, the marker has no version in its name.
+					decompileFlagFile = Path.Combine(docdir, "version.info");
 				}
 				string[] chmfiles = null;
 				if (Directory.Exists(assemblydir))
@@ -181,16 +181,18 @@ namespace Keysight.CommandExpert.Sources.IviCom
 					using (var s = File.CreateText(decompileFlagFile)) { }
 					foreach (string f in chmfiles)
 					{
-						var proc = Process.Start(new ProcessStartInfo
+						using (var proc = Process.Start(new ProcessStartInfo
 						{
 							WorkingDirectory = docdir,
 							FileName = "hh.exe",
 							UseShellExecute = false,
 							Arguments = string.Format("-decompile . \"{0}\"", f),
-						});
-						// Each hh.exe run finishes before the next starts, because all of them
-						// write into the same cache folder.
-						proc.WaitForExit();
+						}))
+						{
+							// Each hh.exe run finishes before the next starts, because all of them
+							// write into the same cache folder.
+							proc.WaitForExit();
+						}
 					}
 					var dirRegexes = new List<Regex>();
 					foreach (string subdir in Directory.GetDirectories(docdir))
@@ -586,6 +588,7 @@ namespace Keysight.CommandExpert.Sources.IviCom
 
 		private void LogProblem(Type type, MemberInfo info, string text)
 		{
+			this.LogDebug(string.Format("{0}.{1}: {2}", type.Name, info.Name, text));
 		}
 
 		private bool IsNumeric(string number)
