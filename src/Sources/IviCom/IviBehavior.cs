@@ -270,7 +270,7 @@ namespace Keysight.CommandExpert.Sources.IviCom
 		private System.CodeDom.CodeExpression GenerateDriverAccessExpression(DoStep action, HierarchyPath path,
 			CodeGenerationContext context)
 		{
-			var accessExp = (System.CodeDom.CodeExpression)new System.CodeDom.CodeVariableReferenceExpression(
+			System.CodeDom.CodeExpression accessExp = new System.CodeDom.CodeVariableReferenceExpression(
 				context.GetConfigName(action.InstrumentName));
 			if (Array.IndexOf(IviSource.IVIInterfaceNames, path[0]) != -1)
 			{

@@ -24,7 +24,7 @@ namespace Keysight.CommandExpert.Sources.IviCom
 		{
 			// The configuration name becomes the local variable that holds the driver instance
 			// declared by the load statement.
-			var accessExp = (CodeExpression)new CodeVariableReferenceExpression(context.GetConfigName(config));
+			CodeExpression accessExp = new CodeVariableReferenceExpression(context.GetConfigName(config));
 			// A leading segment that is a known IVI interface name is emitted as a cast, so
 			// members of that interface resolve on the driver object.
 			if (Array.IndexOf(IviSource.IVIInterfaceNames, path[0]) != -1)
@@ -185,7 +185,7 @@ namespace Keysight.CommandExpert.Sources.IviCom
 				// The setter's first parameter is the index and its second is the value, taken
 				// from inputs 0 and 1 in that order.
 				var accessor = new CodeIndexerExpression(
-				new CodePropertyReferenceExpression(accessExp, ((IndexedPropertySetBehavior)behavior).PropertyInfo.Name),
+				new CodePropertyReferenceExpression(accessExp, setBehavior.PropertyInfo.Name),
 				GenerateValueExpression(setBehavior.Method.GetParameters()[0].ParameterType, action.Inputs[0], context));
 
 				return new CodeAssignStatement(accessor,

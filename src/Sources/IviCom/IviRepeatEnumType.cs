@@ -45,8 +45,7 @@ namespace Keysight.CommandExpert.Sources.IviCom
                     return new List<NamedValue>();
                 }
 
-                List<NamedValue> retVal = null;
-                retVal = new List<NamedValue>();
+                var retVal = new List<NamedValue>();
 
                 // Any failure while reading from the driver is swallowed, so callers get whatever
                 // names were collected before the failure, possibly none.

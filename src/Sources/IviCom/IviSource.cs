@@ -379,11 +379,7 @@ namespace Keysight.CommandExpert.Sources.IviCom
 
 		public ICollection<string> Hierarchies
 		{
-			get
-			{
-				string[] res = new string[] { "IVI-COM" };
-				return res;
-			}
+			get { return new string[] { "IVI-COM" }; }
 		}
 
 		public string DefaultHierarchy
@@ -459,24 +455,22 @@ namespace Keysight.CommandExpert.Sources.IviCom
 
 		public bool IsOldRepeatedCapbilityPath(string hierarchy, HierarchyPath path)
 		{
+			// Walks each prefix of the path. When a segment is not found, it is replaced with
+			// "Item" if that makes the prefix resolve, and this changes the caller's path in
+			// place. Returns false as soon as neither form resolves.
+			for (int i = 1; i < path.Count; ++i)
 			{
-				// Walks each prefix of the path. When a segment is not found, it is replaced with
-				// "Item" if that makes the prefix resolve, and this changes the caller's path in
-				// place. Returns false as soon as neither form resolves.
-				for (int i = 1; i < path.Count; ++i)
+				var checkPath = new HierarchyPath(path, 0, i, path.Delimiter);
+				IHierarchyNode node = GetNode(checkPath);
+				if (node == null)
 				{
-					var checkPath = new HierarchyPath(path, 0, i, path.Delimiter);
-					IHierarchyNode node = GetNode(checkPath);
-					if (node == null)
-					{
-						checkPath.Name = "Item";
-						if (GetNode(checkPath) == null)
-							return false;
-						path[i - 1] = "Item";
-					}
+					checkPath.Name = "Item";
+					if (GetNode(checkPath) == null)
+						return false;
+					path[i - 1] = "Item";
 				}
-				return true;
 			}
+			return true;
 		}
 
 		public bool UpdateOldSequence(DM.Sequence.SequenceModel model)
@@ -484,73 +478,71 @@ namespace Keysight.CommandExpert.Sources.IviCom
 			bool changed = false;
 			for (int i = 0; i < model.Steps.Count; ++i)
 			{
+				ResourceStep step = model.Steps[i] as ResourceStep;
+				if (step == null || step.InstrumentName != Name)
+					continue;
+				DoStep newStep = step as DoStep;
+				GetStep getStep = step as GetStep;
+				SetStep setStep = step as SetStep;
+				HierarchyPath path = new HierarchyPath(step.PathText);
+				IHierarchyNode node = GetNode(path);
+				// Replaced segment names are kept so they can be passed back as leading inputs
+				// of the rewritten step.
+				Stack<string> items = new Stack<string>();
+				if (node == null)
 				{
-					ResourceStep step = model.Steps[i] as ResourceStep;
-					if (step == null || step.InstrumentName != Name)
-						continue;
-					DoStep newStep = step as DoStep;
-					GetStep getStep = step as GetStep;
-					SetStep setStep = step as SetStep;
-					HierarchyPath path = new HierarchyPath(step.PathText);
-					IHierarchyNode node = GetNode(path);
-					// Replaced segment names are kept so they can be passed back as leading inputs
-					// of the rewritten step.
-					Stack<string> items = new Stack<string>();
-					if (node == null)
+					for (int j = 1; j < path.Count; ++j)
 					{
-						for (int j = 1; j < path.Count; ++j)
+						var checkPath = new HierarchyPath(path, 0, j, path.Delimiter);
+						if (GetNode(checkPath) == null)
 						{
-							var checkPath = new HierarchyPath(path, 0, j, path.Delimiter);
+							checkPath.Name = "Item";
 							if (GetNode(checkPath) == null)
-							{
-								checkPath.Name = "Item";
-								if (GetNode(checkPath) == null)
-									break;
-								// Rewrite Indexed/Named property names into "Item".
-								items.Push(path[j-1]);
-								path[j-1] = "Item";
-							}
+								break;
+							// Rewrite Indexed/Named property names into "Item".
+							items.Push(path[j-1]);
+							path[j-1] = "Item";
 						}
 					}
-					// Old Get steps become Do steps with syntax 0 and the old output. Old Set
-					// steps become syntax 1 with the old input. A step that is already a DoStep
-					// keeps its object and only gets the updated path.
-					if (GetNode(path) != null)
-					{	// rewrite Get and Set into Stimulus
-						if (getStep != null)
-						{
-							newStep = new DoStep();
-							newStep.InstrumentName = getStep.InstrumentName;
-							newStep.HierarchyName = getStep.HierarchyName;
-							newStep.SyntaxIndex = 0;
-							newStep.Outputs.Add(getStep.Output);
-							changed = true;
-						}
-						else if (setStep != null)
-						{
-							newStep = new DoStep();
-							newStep.InstrumentName = setStep.InstrumentName;
-							newStep.HierarchyName = setStep.HierarchyName;
-							newStep.SyntaxIndex = 1;
-							newStep.Inputs.Add(setStep.Input);
-							changed = true;
-						}
-						newStep.PathText = path.Text;
-						// A Stack enumerates the most recently pushed item first. Inserting each
-						// one at index 0 therefore leaves the inputs in path order, outermost
-						// first.
-						foreach (string item in items)
-						{
-							newStep.Inputs.Insert(0, new Input
-							{
-								 Value = new DM.DataValue(item),
-							});
-							changed = true;
-						}
-						// Steps whose path cannot be resolved, even after the Item rewrite, are
-						// left untouched.
-						model.Steps[i] = newStep;
+				}
+				// Old Get steps become Do steps with syntax 0 and the old output. Old Set
+				// steps become syntax 1 with the old input. A step that is already a DoStep
+				// keeps its object and only gets the updated path.
+				if (GetNode(path) != null)
+				{	// rewrite Get and Set into Stimulus
+					if (getStep != null)
+					{
+						newStep = new DoStep();
+						newStep.InstrumentName = getStep.InstrumentName;
+						newStep.HierarchyName = getStep.HierarchyName;
+						newStep.SyntaxIndex = 0;
+						newStep.Outputs.Add(getStep.Output);
+						changed = true;
 					}
+					else if (setStep != null)
+					{
+						newStep = new DoStep();
+						newStep.InstrumentName = setStep.InstrumentName;
+						newStep.HierarchyName = setStep.HierarchyName;
+						newStep.SyntaxIndex = 1;
+						newStep.Inputs.Add(setStep.Input);
+						changed = true;
+					}
+					newStep.PathText = path.Text;
+					// A Stack enumerates the most recently pushed item first. Inserting each
+					// one at index 0 therefore leaves the inputs in path order, outermost
+					// first.
+					foreach (string item in items)
+					{
+						newStep.Inputs.Insert(0, new Input
+						{
+							 Value = new DM.DataValue(item),
+						});
+						changed = true;
+					}
+					// Steps whose path cannot be resolved, even after the Item rewrite, are
+					// left untouched.
+					model.Steps[i] = newStep;
 				}
 			}
 			return changed;

@@ -300,9 +300,9 @@ namespace Keysight.CommandExpert.Sources.IviCom
                     var configStore = new IviConfigStoreClass();
                     // The store has to be deserialized from the master location before the
                     // SoftwareModules collection is populated.
-                    configStore.Deserialize((string)configStore.MasterLocation);
+                    configStore.Deserialize(configStore.MasterLocation);
 
-                    foreach (IviSoftwareModule softwareModule in (IIviSoftwareModuleCollection)configStore.SoftwareModules)
+                    foreach (IviSoftwareModule softwareModule in configStore.SoftwareModules)
                     {
                         // A per-module try means one bad module is logged and skipped without
                         // stopping the scan.

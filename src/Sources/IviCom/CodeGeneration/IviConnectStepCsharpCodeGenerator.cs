@@ -44,11 +44,9 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
         {
             List<ICodeStatement> statements = new List<ICodeStatement>();
 
-            // The step is cast to SourceStep to reach its instrument name; a ConnectStep that is
-            // not a SourceStep throws here. Close is invoked on the variable named by the
-            // context's config name, so it must match the name used when the driver was declared
-            // and initialized.
-            statements.Add(new CodeDomCodeStatement(new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(context.GetConfigName(((SourceStep)step).InstrumentName)), "Close")), mCurrentLanguage));
+            // Close is invoked on the variable named by the context's config name, so it must
+            // match the name used when the driver was declared and initialized.
+            statements.Add(new CodeDomCodeStatement(new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(context.GetConfigName(step.InstrumentName)), "Close")), mCurrentLanguage));
 
             return statements.AsReadOnly();
         }
@@ -95,7 +93,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
 
             // Same Close call as the C# generator; the config name must match the declared driver
             // variable.
-            statements.Add(new CodeDomCodeStatement(new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(context.GetConfigName(((SourceStep)step).InstrumentName)), "Close")), mCurrentLanguage));
+            statements.Add(new CodeDomCodeStatement(new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(context.GetConfigName(step.InstrumentName)), "Close")), mCurrentLanguage));
             return statements.AsReadOnly();
         }
         #endregion

@@ -32,7 +32,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
             if (iviBehavior != null)
                 statement = iviBehavior.GenerateDriverInvokeStatement(step, context);
             else
-                statement = IviCodeGenerator.GenerateDriverInvokeStatement(step, IviCodeGenerator.GenerateDriverAccessExpression(context, ((SourceStep)step).InstrumentName, new HierarchyPath(((ResourceStep)step).PathText)), mBehavior, context);
+                statement = IviCodeGenerator.GenerateDriverInvokeStatement(step, IviCodeGenerator.GenerateDriverAccessExpression(context, step.InstrumentName, new HierarchyPath(step.PathText)), mBehavior, context);
             return new CodeDomCodeStatement(statement, mCurrentLanguage);
         }
         #endregion
@@ -126,7 +126,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
             if (iviBehavior != null)
                 statement = iviBehavior.GenerateDriverInvokeStatement(step, context);
             else
-                statement = IviCodeGenerator.GenerateDriverInvokeStatement(step, IviCodeGenerator.GenerateDriverAccessExpression(context, ((SourceStep)step).InstrumentName, new HierarchyPath(((ResourceStep)step).PathText)), mBehavior, context);
+                statement = IviCodeGenerator.GenerateDriverInvokeStatement(step, IviCodeGenerator.GenerateDriverAccessExpression(context, step.InstrumentName, new HierarchyPath(step.PathText)), mBehavior, context);
             return new CodeDomCodeStatement(statement, mCurrentLanguage);
         }
         #endregion
