@@ -84,14 +84,14 @@ namespace Keysight.CommandExpert.Sources.IviCom
 			var config = ConfigKey.GenerateConfigKey(step.InstrumentName, step.SourceManagerName, step.CommandSetId,
 				step.Address, RHFlags.None);
 
-			string io, foptions;
-			IviSource.ParseAddress(config.Location, config.Flags, out io, out foptions);
+			string address, options;
+			IviSource.ParseAddress(config.Location, config.Flags, out address, out options);
 			// The two false literals go to the second and third Initialize arguments; only the
 			// resource string and option string vary per step.
 			var initExp = new CodeMethodInvokeExpression(
 				new CodeVariableReferenceExpression(context.GetConfigName(step.InstrumentName)), "Initialize",
-				new CodePrimitiveExpression(io), new CodePrimitiveExpression(false), new CodePrimitiveExpression(false),
-				new CodePrimitiveExpression(foptions));
+				new CodePrimitiveExpression(address), new CodePrimitiveExpression(false), new CodePrimitiveExpression(false),
+				new CodePrimitiveExpression(options));
 			return new CodeExpressionStatement(initExp);
 		}
 
@@ -176,8 +176,8 @@ namespace Keysight.CommandExpert.Sources.IviCom
 						accessor);
 				}
 
-				string of = context.GetVariableName("val", action, null);
-				return new CodeVariableDeclarationStatement(getBehavior.Method.ReturnType, of, accessor);
+				string val = context.GetVariableName("val", action, null);
+				return new CodeVariableDeclarationStatement(getBehavior.Method.ReturnType, val, accessor);
 			}
 
 			if (setBehavior != null)
@@ -193,13 +193,13 @@ namespace Keysight.CommandExpert.Sources.IviCom
 			}
 
 			// それ以外の場合
-			Behavior behavior2 = (Behavior)behavior;
-			CodeExpression[] parameters = behavior2.GenerateParamExpressions(action, context);
+			Behavior methodBehavior = (Behavior)behavior;
+			CodeExpression[] parameters = methodBehavior.GenerateParamExpressions(action, context);
 			var invokeExp = new CodeMethodInvokeExpression(accessExp,
 				(new HierarchyPath(action.PathText)).Name, parameters);
 
 			// A null or void return type gives a plain call statement with no assignment.
-			var retType = behavior2.GetReturnType();
+			var retType = methodBehavior.GetReturnType();
 			if (retType == null || retType == typeof(void))
 			{
 				return new CodeExpressionStatement(invokeExp);

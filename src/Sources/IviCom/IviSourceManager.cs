@@ -174,20 +174,20 @@ namespace Keysight.CommandExpert.Sources.IviCom
                         "");
                 }
 
-                string idn;
+                string manufacturer;
                 // The attributes are queried even when the open fails; in that case any exception
                 // reaches the caller after close runs.
-                vHelper.get_attribute(3221160050, out idn);
-                string id;
-                vHelper.get_attribute(3221160055, out id);
+                vHelper.get_attribute(3221160050, out manufacturer);
+                string model;
+                vHelper.get_attribute(3221160055, out model);
 
                 // Both strings must be non-empty, otherwise the placeholder or null result stands.
-                if (!string.IsNullOrEmpty(idn) && !string.IsNullOrEmpty(id))
+                if (!string.IsNullOrEmpty(manufacturer) && !string.IsNullOrEmpty(model))
                 {
                     retVal = new InstrumentInfo(
                         "IVI-COM",
-                        idn,
-                        id,
+                        manufacturer,
+                        model,
                         "",
                         "");
                 }
@@ -227,17 +227,17 @@ namespace Keysight.CommandExpert.Sources.IviCom
                         "");
                 }
 
-                string idn;
-                vHelper.get_attribute(3221160050, out idn);
-                string id;
-                vHelper.get_attribute(3221160055, out id);
+                string manufacturer;
+                vHelper.get_attribute(3221160050, out manufacturer);
+                string model;
+                vHelper.get_attribute(3221160055, out model);
 
-                if (!string.IsNullOrEmpty(idn) && !string.IsNullOrEmpty(id))
+                if (!string.IsNullOrEmpty(manufacturer) && !string.IsNullOrEmpty(model))
                 {
                     retVal = new InstrumentInfo(
                         "IVI-COM",
-                        idn,
-                        id,
+                        manufacturer,
+                        model,
                         "",
                         "");
                 }

@@ -63,8 +63,8 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
                 return null;
             }
             ConfigKey key = ConfigKey.GenerateConfigKey(step.InstrumentName, step.SourceManagerName, step.CommandSetId, step.Address);
-            string addr, id_qry;
-            IviSource.ParseAddress(key.Location, key.Flags, out addr, out id_qry);
+            string addr, options;
+            IviSource.ParseAddress(key.Location, key.Flags, out addr, out options);
            
             // When a replacement is registered, address and options are emitted as variable names
             // instead of string literals. The option dictionary must then hold the same instrument
@@ -72,7 +72,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
             if (context.InstrumentAddressReplacementDic.ContainsKey(step.InstrumentName))
             {
                 addr = context.InstrumentAddressReplacementDic[step.InstrumentName];
-                id_qry = context.InstrumentOptionReplacementDic[step.InstrumentName];
+                options = context.InstrumentOptionReplacementDic[step.InstrumentName];
 
                 return new CodeExpressionStatement(
                     new CodeMethodInvokeExpression(
@@ -83,7 +83,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
                             false),
                         new CodePrimitiveExpression(
                             false),
-                        new CodeVariableReferenceExpression(id_qry)));
+                        new CodeVariableReferenceExpression(options)));
             }
             // Without a replacement, the parsed address and options are embedded as literals. The
             // two false arguments are passed in the same positions as in the replacement branch.
@@ -98,7 +98,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
                 new CodePrimitiveExpression(
                     false),
                 new CodePrimitiveExpression(
-                    id_qry)));
+                    options)));
         }
 
         /// <summary>
