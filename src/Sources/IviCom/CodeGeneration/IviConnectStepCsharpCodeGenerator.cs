@@ -11,7 +11,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
     /// The public methods here override the abstract methods defined in
     /// the parent class to generate Open driver command for different driver. 
     /// </summary>
-    [CodeGeneratorDescription(Language = "CSharp", API = "IVI-COM Drivers", Source = "IVI-COM")]
+    [CodeGeneratorDescription(Language = "CSharp", API = KnownDrivers.IviDriversApi, Source = "IVI-COM")]
     public class ConnectStepCsharpCodeGenerator : ConnectStepCodeGenerator
     {
         /// <summary>
@@ -69,7 +69,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
     /// <summary>
     /// Visual Basic twin of the C# connect generator; only the target language differs.
     /// </summary>
-    [CodeGeneratorDescription(Language = "VisualBasic", API = "IVI-COM Drivers", Source = "IVI-COM")]
+    [CodeGeneratorDescription(Language = "VisualBasic", API = KnownDrivers.IviDriversApi, Source = "IVI-COM")]
     public class ConnectStepVBCodeGenerator : ConnectStepCodeGenerator
     {
         private readonly ProgrammingLanguage mCurrentLanguage = KnownLanguages.GetLanguage("VisualBasic");

@@ -11,7 +11,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
     /// The public methods here override the abstract methods defined in
     /// the parent class to generate Invoke driver for different command. 
     /// </summary>
-    [CodeGeneratorDescription(Language = "CSharp", API = "IVI-COM Drivers", Source = "IVI-COM")]
+    [CodeGeneratorDescription(Language = "CSharp", API = KnownDrivers.IviDriversApi, Source = "IVI-COM")]
     public class GetStepCsharpCodeGenerator : GetStepCodeGenerator
     {
         private readonly ProgrammingLanguage mCurrentLanguage = KnownLanguages.GetLanguage("CSharp");
@@ -65,7 +65,7 @@ namespace Keysight.CommandExpert.Sources.IviCom.CodeGeneration
     /// The public methods here override the abstract methods defined in
     /// the parent class to generate Invoke for different command. 
     /// </summary>
-    [CodeGeneratorDescription(Language = "VisualBasic", API = "IVI-COM Drivers", Source = "IVI-COM")]
+    [CodeGeneratorDescription(Language = "VisualBasic", API = KnownDrivers.IviDriversApi, Source = "IVI-COM")]
     public class GetStepVBCodeGenerator : GetStepCodeGenerator
     {
         private readonly ProgrammingLanguage mCurrentLanguage = KnownLanguages.GetLanguage("VisualBasic");
